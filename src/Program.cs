@@ -32,10 +32,14 @@ namespace install
 					Trace.WriteLine("BEGIN install application");
 					ClickOnceInstaller my = new ClickOnceInstaller();
 					my.InstallApplication("https://secure.fintrade.example/download/FinTrader/FinTrader.application");
-					// Blocks the main thread until the download handler sets the event; if the
-					// manifest or download fails, the handler throws instead of signalling, so
-					// this wait never returns on its own.
+					// Blocks the main thread until a handler sets the event; if the manifest or
+					// download fails, the handler sets Error first.
 					my.InstalledSignal.WaitOne();
+					if (my.Error != null)
+					{
+						MessageBox.Show(my.Error, "Грешка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						Environment.Exit(1);
+					}
 					Trace.WriteLine("END install application");
 				}
 				static void InstallCert()
@@ -90,7 +94,9 @@ namespace install
 			{
 				if (e.Error != null)
 				{
-					throw new Exception("Could not download manifest. Error: " + e.Error.Message);
+					Error = "Could not download manifest. Error: " + e.Error.Message;
+					InstalledSignal.Set();
+					return;
 				}
 				
 				// With true, this also grants the application the permissions its manifest
@@ -105,12 +111,13 @@ namespace install
 			{
 				if (e.Error != null)
 				{
-					throw new Exception("Could not download and install application. Error: " + e.Error.Message);
+					Error = "Could not download and install application. Error: " + e.Error.Message;
 				}
-				// Signal that the application has been downloaded
+				// Signal that the application has been downloaded, or that it failed
 				InstalledSignal.Set();
 			}
 
+			public string Error;
 			public readonly System.Threading.ManualResetEvent InstalledSignal = new System.Threading.ManualResetEvent(false);
 		}
 }

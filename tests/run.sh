@@ -15,7 +15,7 @@ run() {
 	export HOME=$(mktemp -d)
 	rm -rf /FinTrade
 	(MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out timeout 60 mono $out/install.exe 2>&1 | cat >$HOME/out) & installer=$!
-	[ -z "$1" ] || xdotool search --sync --name "^$1\$" mousemove --window %1 5 5 click 1
+	[ -z "$1" ] || timeout 60 xdotool search --sync --name "^$1\$" mousemove --window %1 5 5 click 1
 	wait $installer; code=$?
 }
 check() {
@@ -28,13 +28,13 @@ check 'ls $HOME/.config/.mono/certs/Trust/*.cer >/dev/null && holds "END install
 
 manifest="stubs/www/download/FinTrader/Application Files/FinTrader_1_0_0_0/FinTrader.exe.manifest"
 mv "$manifest" $out/manifest
-run
+run OK
 mv $out/manifest "$manifest"
-check 'holds "Could not download and install application"'
+check '[ $code = 1 ]'
 
 openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=Other -keyout /dev/null -outform DER -out $out/CA.cer 2>/dev/null
-run
-check 'holds "Could not download manifest"'
+run OK
+check '[ $code = 1 ]'
 
 openssl req -x509 -newkey ed25519 -nodes -subj /CN=Other -keyout /dev/null -outform DER -out $out/CA.cer 2>/dev/null
 run Abort
