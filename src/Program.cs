@@ -20,11 +20,11 @@ namespace install
 				static void StartApp()
 				{
 					Trace.WriteLine("BEGIN start application");
-					String folder = Environment.GetFolderPath(System.Environment.SpecialFolder.Programs);
-					folder += "\\FinTrade\\FinTrade Trader.appref-ms";
+					String shortcut = Environment.GetFolderPath(System.Environment.SpecialFolder.Programs);
+					shortcut += "\\FinTrade\\FinTrade Trader.appref-ms";
 					// The .appref-ms shortcut only exists after the install completes, which is
 					// why Main calls this last.
-					Process.Start(folder);
+					Process.Start(shortcut);
 					Trace.WriteLine("END start application");
 				}
 				static void InstallApp()
